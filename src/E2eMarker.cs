@@ -49,7 +49,7 @@ namespace SkpFastViewer2
 
         private static int RunCore()
         {
-            Add("case", "selftest start port=" + 36531 + " webRoot=" + Paths.WebRoot);
+            Add("case", "selftest start port=" + Paths.HttpPort + " webRoot=" + Paths.WebRoot);
 
             string index = Path.Combine(Paths.WebRoot, "index.html");
             if (!File.Exists(index)) { Add("FAIL", "web/index.html missing (run copy-web first)"); return 1; }
@@ -59,13 +59,13 @@ namespace SkpFastViewer2
 
             var reg = new OpenFileRegistry();
             var su8 = new Su8Pack();
-            var server = new StaticServer(36531, Paths.WebRoot, reg, su8);
+            var server = new StaticServer(Paths.HttpPort, Paths.WebRoot, reg, su8);
             try
             {
                 try { server.Start(); }
                 catch (Exception ex)
                 {
-                    Add("FAIL", "cannot bind " + 36531 + " (app already running?): " + ex.Message);
+                    Add("FAIL", "cannot bind " + Paths.HttpPort + " (app already running?): " + ex.Message);
                     return 1;
                 }
 
@@ -206,7 +206,7 @@ namespace SkpFastViewer2
         {
             var sb = new StringBuilder();
             sb.Append(method).Append(' ').Append(path).Append(" HTTP/1.1\r\n");
-            sb.Append("Host: 127.0.0.1:").Append(36531).Append("\r\n");
+            sb.Append("Host: 127.0.0.1:").Append(Paths.HttpPort).Append("\r\n");
             sb.Append("Connection: close\r\n");
             if (body != null && body.Length > 0) sb.Append("Content-Length: ").Append(body.Length).Append("\r\n");
             if (!string.IsNullOrEmpty(extraHeaders))
@@ -220,7 +220,7 @@ namespace SkpFastViewer2
             byte[] raw;
             using (var client = new System.Net.Sockets.TcpClient())
             {
-                client.Connect(System.Net.IPAddress.Loopback, 36531);
+                client.Connect(System.Net.IPAddress.Loopback, Paths.HttpPort);
                 System.Net.Sockets.NetworkStream ns = client.GetStream();
                 ns.Write(head, 0, head.Length);
                 if (body != null && body.Length > 0) ns.Write(body, 0, body.Length);

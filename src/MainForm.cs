@@ -32,7 +32,7 @@ namespace SkpFastViewer2
 
         private void InitUi()
         {
-            Text = "全能模型查看器";
+            Text = Paths.Title;
             ClientSize = new Size(1440, 900);
             MinimumSize = new Size(1024, 700);
             StartPosition = FormStartPosition.CenterScreen;
@@ -70,8 +70,8 @@ namespace SkpFastViewer2
                     await core.AddScriptToExecuteOnDocumentCreatedAsync(preload);
                 }
 
-                core.Navigate("http://127.0.0.1:36531/");
-                E2eMarker.Write("navigate:http://127.0.0.1:36531/");
+                core.Navigate(Paths.AppUrlPrefix);
+                E2eMarker.Write("navigate:" + Paths.AppUrlPrefix);
 
                 if (!string.IsNullOrEmpty(initialOpen_)) DeliverOpenFile(initialOpen_);
                 FlushPending();
@@ -80,7 +80,7 @@ namespace SkpFastViewer2
             {
                 if (closing_) return;
                 MessageBox.Show("WebView2 初始化失败：\n\n" + ex.Message + "\n\n" + ex.GetType().Name,
-                    "全能模型查看器", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    Paths.Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Close();
             }
         }
@@ -99,7 +99,7 @@ namespace SkpFastViewer2
 
         private void OnNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
         {
-            if (!e.Uri.StartsWith("http://127.0.0.1:36531/", StringComparison.OrdinalIgnoreCase))
+            if (!e.Uri.StartsWith(Paths.AppUrlPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 e.Cancel = true;
                 return;

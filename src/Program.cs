@@ -35,7 +35,7 @@ namespace SkpFastViewer2
                     {
                         MessageBox.Show(
                             "全能模型查看器 已在运行，但无法通知主窗口。\n\n请手动将模型文件拖入全能模型查看器 窗口。",
-                            "全能模型查看器", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            Paths.Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }
                     catch (Exception) { }
                 }
@@ -51,7 +51,7 @@ namespace SkpFastViewer2
                 try
                 {
                     MessageBox.Show("启动失败：\n\n" + ex.Message + "\n\n" + ex.GetType().Name,
-                        "全能模型查看器", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        Paths.Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 catch (Exception) { }
                 return 1;
@@ -89,13 +89,13 @@ namespace SkpFastViewer2
                     + "全能模型查看器 依赖系统自带的 WebView2 Runtime 渲染界面。\n"
                     + "请安装 WebView2 Runtime（Evergreen）后重试：\n"
                     + "https://developer.microsoft.com/microsoft-edge/webview2/",
-                    "全能模型查看器", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    Paths.Title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return 1;
             }
 
             var registry = new OpenFileRegistry();
             var su8 = new Su8Pack();
-            var server = new StaticServer(36531, Paths.WebRoot, registry, su8);
+            var server = new StaticServer(Paths.HttpPort, Paths.WebRoot, registry, su8);
             try
             {
                 server.Start();
@@ -103,10 +103,10 @@ namespace SkpFastViewer2
             catch (Exception ex)
             {
                 MessageBox.Show(
-                    "本地服务端口 " + 36531 + " 被占用，无法启动。\n\n"
+                    "本地服务端口 " + Paths.HttpPort + " 被占用，无法启动。\n\n"
                     + "请关闭占用该端口的程序后重试（端口固定用于保持数据 origin，不会自动更换）。\n\n"
                     + ex.Message,
-                    "全能模型查看器", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    Paths.Title, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 1;
             }
 
@@ -115,7 +115,7 @@ namespace SkpFastViewer2
 
             var form = new MainForm(openPath, registry, server);
             var control = new ControlServer(
-                36532,
+                Paths.CtrlPort,
                 (command, data) =>
                 {
                     try { form.BeginInvoke(new Action(delegate { HandleControl(command, data, form); })); }
