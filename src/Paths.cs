@@ -59,7 +59,7 @@ namespace SkpFastViewer2
             get { return Path.Combine(UserDataRoot, "EBWebView"); }
         }
 
-        // --- SU2026 optional pack (phase B) -----------------------------------
+        // --- SU2026 optional pack ---------------------------------------------
 
         public static string Su8PackDir
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -72,8 +73,7 @@ namespace SkpFastViewer2
                     break;
                 }
 
-                var captured = client;
-                System.Threading.ThreadPool.QueueUserWorkItem(_ => HandleConnection(captured));
+                ThreadPool.QueueUserWorkItem(_ => HandleConnection(client));
             }
         }
 
@@ -348,7 +348,7 @@ namespace SkpFastViewer2
             var already = Math.Max(0, headerBytes.Length - bodyStart);
 
             var data = new byte[len];
-            var copied = (int)Math.Min((long)already, len);
+            var copied = (int)Math.Min(already, len);
             Array.Copy(headerBytes, bodyStart, data, 0, copied);
             while (copied < data.Length)
             {
@@ -377,7 +377,7 @@ namespace SkpFastViewer2
                     long remaining = length;
                     while (remaining > 0)
                     {
-                        var want = (int)Math.Min((long)StreamChunkSize, remaining);
+                        var want = (int)Math.Min(StreamChunkSize, remaining);
                         var n = fs.Read(buf, 0, want);
                         if (n <= 0) break;
                         stream.Write(buf, 0, n);
@@ -503,8 +503,8 @@ namespace SkpFastViewer2
         private TcpListener listener_;
         private volatile bool running_;
         private Thread acceptThread_;
-        private readonly System.Collections.Generic.IDictionary<string, string> mime_
-            = new System.Collections.Generic.Dictionary<string, string>(
+        private readonly IDictionary<string, string> mime_
+            = new Dictionary<string, string>(
                 StringComparer.OrdinalIgnoreCase);
     }
 }
